@@ -115,7 +115,7 @@ namespace SPING.Core.Diagnostics
                 _logger.Error("diagnostic.collect.failure", "diag", context: new Dictionary<string, object?>
                 {
                     ["section"] = entryName,
-                }, exception: ex);
+                }, ex: ex);
                 // The error entry is named after the section, e.g. "sapi.json.error.txt", and
                 // holds the full exception text with stack; it is not added to sections, and a
                 // failure writing it is ignored.
@@ -295,7 +295,7 @@ namespace SPING.Core.Diagnostics
                 _logger.Error("diagnostic.collect.failure", "diag", context: new Dictionary<string, object?>
                 {
                     ["section"] = "logs",
-                }, exception: ex);
+                }, ex: ex);
             }
         }
 

@@ -14,9 +14,6 @@ using SPING.Core.Paths;
 
 namespace SPING.Core.History
 {
-    /// <summary>Transition filter for reading history. <c>All</c> = all transitions.</summary>
-    public enum HistoryTransitionFilter { All, ToDown, ToUp }
-
     /// <summary>
     /// Reads the day-file store sequentially over a range (for History and the statistics/reports).
     /// The result is sorted by timestamp.

@@ -107,7 +107,7 @@ namespace SPING.Core.History
                 // there are none.
                 List<double> rtts = sorted
                     .Where(r => string.Equals(r.ToState, "Up", StringComparison.OrdinalIgnoreCase) && r.RttMs.HasValue)
-                    .Select(r => r.RttMs.Value)
+                    .Select(r => (double)r.RttMs.Value)
                     .ToList();
 
                 result.Add(new TargetStatistics
