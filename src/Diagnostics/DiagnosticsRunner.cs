@@ -36,10 +36,11 @@ namespace SPING.Core.Diagnostics
         private readonly bool _skipSapi5;
 
         /// <summary>
-        /// The public defaults are a 1000 ms ping timeout and the speech check enabled.
+        /// The public defaults are a 1000 ms ping timeout and the speech check enabled; the ICMP
+        /// target is the environment variable SPING_ICMP_TEST_TARGET when it is set.
         /// </summary>
         public DiagnosticsRunner(ILogger logger)
-            : this(logger, "8.8.8.8", 1000, false)
+            : this(logger, Environment.GetEnvironmentVariable("SPING_ICMP_TEST_TARGET") ?? "8.8.8.8", 1000, false)
         {
         }
 
