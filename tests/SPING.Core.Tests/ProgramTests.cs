@@ -36,6 +36,14 @@ namespace SPING.Core.Tests
         }
 
         [Fact]
+        public void VersionPrintsTheNameAndTheAssemblyVersion()
+        {
+            var (code, output, _) = Run("--version");
+            Assert.Equal(0, code);
+            Assert.Equal("SPING " + typeof(Program).Assembly.GetName().Version, output.Trim());
+        }
+
+        [Fact]
         public void ABadArgumentExitsWithTwoAndTheParsersMessage()
         {
             var (code, _, error) = Run("--bogus");
