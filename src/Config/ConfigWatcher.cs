@@ -1,7 +1,7 @@
 /*
  * Keeps the active configuration in step with one file on disk. A FileSystemWatcher on the file's
- * directory, filtered to its name, feeds change and create events into a one-shot debounce timer.
- * When the timer fires, DoReload reads, validates and swaps in the new config, then raises
+ * directory, filtered to its name, feeds change, create and rename events into a one-shot debounce
+ * timer. When the timer fires, DoReload reads, validates and swaps in the new config, then raises
  * ConfigReloaded or ConfigError. The shared fields _current, _disposed and _debounceMs and the
  * watcher swap are guarded by _lock, while reading and validating run outside it so slow disk
  * access never blocks Current. Watcher errors trigger a delayed rebuild on the thread pool. After
@@ -37,7 +37,7 @@ namespace SPING.Core.Config
     ///   set.
     ///
     /// Debounce: a single timer coalesces FileSystemWatcher events. Each
-    /// Changed/Created arms the timer (re-arming if already running);
+    /// Changed/Created/Renamed arms the timer (re-arming if already running);
     /// when it elapses, a single reload fires. The default 500 ms is
     /// adjustable via the test-visible internal setter.
     /// </summary>
@@ -63,6 +63,11 @@ namespace SPING.Core.Config
         /// ConfigError are always raised with this lock released.
         /// </summary>
         private readonly object _lock = new object();
+        /// <summary>
+        /// Serializes DoReload, so a reload armed while an earlier one is still reading waits for
+        /// it, and the newest read is the one swapped in last.
+        /// </summary>
+        private readonly object _reloadLock = new object();
 
         private FileSystemWatcher _fsw;
         /// <summary>
@@ -140,15 +145,17 @@ namespace SPING.Core.Config
 
         private void CreateFsw()
         {
-            // Created is wired next to Changed, so a save that writes a new file in place of the
-            // old one still arms the debounce.
+            // Created and Renamed are wired next to Changed, and FileName is watched, so a save
+            // that writes a new file, or renames a temporary one onto the old, still arms the
+            // debounce.
             FileSystemWatcher fsw = new FileSystemWatcher(_directory, _filename)
             {
-                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
+                NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.FileName,
                 EnableRaisingEvents = true
             };
             fsw.Changed += OnFileChanged;
             fsw.Created += OnFileChanged;
+            fsw.Renamed += OnFileChanged;
             fsw.Error += OnError;
             _fsw = fsw;
         }
@@ -164,6 +171,7 @@ namespace SPING.Core.Config
             try { fsw.EnableRaisingEvents = false; } catch { }
             fsw.Changed -= OnFileChanged;
             fsw.Created -= OnFileChanged;
+            fsw.Renamed -= OnFileChanged;
             fsw.Error -= OnError;
             try { fsw.Dispose(); } catch { }
             _fsw = null;
@@ -230,6 +238,7 @@ namespace SPING.Core.Config
 
             // A new correlation scope groups the log entries of this one reload, and the using
             // block closes it on every return path.
+            lock (_reloadLock)
             using (CorrelationContext.BeginScope())
             {
                 _logger.Info("config.reload.start", "config", null, new Dictionary<string, object>

@@ -175,6 +175,11 @@ namespace SPING.Core.Tests
                 File.WriteAllText(path, "{ \"version\": ");
                 TestSetup.WaitUntil(() => { lock (errors) return errors.Any(e => e.Exception != null); }, "ConfigError on a JSON error");
                 Assert.Same(good, watcher.Current);
+
+                // An editor's save: a temporary file renamed onto the config.
+                new ConfigWriter().Write(path + ".tmp", Config(Icmp("c")));
+                File.Replace(path + ".tmp", path, null);
+                TestSetup.WaitUntil(() => watcher.Current.Profiles[0].Targets[0].Id == "c", "a reload after a save by rename");
             }
         }
     }
