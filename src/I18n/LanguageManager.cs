@@ -14,6 +14,8 @@ namespace SPING.Core.I18n
     public static class LanguageManager
     {
         private const string AutoCulture = "";
+        // Read before the first Apply changes the thread's UI culture.
+        private static readonly CultureInfo SystemUICulture = CultureInfo.CurrentUICulture;
 
         private static readonly object _lock = new object();
         private static string _currentLanguage = "auto";
@@ -52,16 +54,18 @@ namespace SPING.Core.I18n
                     break;
                 case "auto":
                 case "":
-                    culture = CultureInfo.CurrentUICulture;
+                    // The UI culture the process started with, not the thread's, which an earlier
+                    // Apply may have forced to ja-JP or en-US.
+                    culture = SystemUICulture;
                     resolvedCulture = culture.Name;
                     normalized = "auto";
                     break;
-                // Any other value, such as "fr", resolves like "auto" to the thread's current UI
-                // culture, but is remembered so a warning can be logged.
+                // Any other value, such as "fr", resolves like "auto" to the UI culture the process
+                // started with, but is remembered so a warning can be logged.
                 default:
                     fallback = true;
                     fallbackFrom = languageSetting;
-                    culture = CultureInfo.CurrentUICulture;
+                    culture = SystemUICulture;
                     resolvedCulture = culture.Name;
                     normalized = "auto";
                     break;

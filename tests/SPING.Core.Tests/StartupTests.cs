@@ -47,8 +47,9 @@ namespace SPING.Core.Tests
                 Assert.Equal("en-US", CultureInfo.CurrentUICulture.Name);
                 Assert.NotEqual(japanese, Strings.Cli_Help_Title);
 
+                // Back to the culture the first Apply found, not the last one forced.
                 LanguageManager.Apply("fr", logger);
-                Assert.Equal(("en-US", "auto"), (CultureInfo.CurrentUICulture.Name, LanguageManager.CurrentLanguage));
+                Assert.Equal(("", "auto"), (CultureInfo.CurrentUICulture.Name, LanguageManager.CurrentLanguage));
                 Assert.True(live.HasEvent("i18n.language.fallback"));
             }
             finally
