@@ -690,9 +690,10 @@ namespace SPING.Core.Logging
 
             // "-N" サフィックスを切り離す (yyyyMMdd-HHmmss-N 形式)
             var stampOnly = middle;
-            // dashIndex > 0 ignores a dash at the very start.
+            // dashIndex > 0 ignores a dash at the very start. A middle that already parses as
+            // yyyyMMdd-HHmmss keeps its time digits, which are not a suffix.
             var dashIndex = middle.LastIndexOf('-');
-            if (dashIndex > 0)
+            if (dashIndex > 0 && !DateTime.TryParseExact(middle, "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             {
                 var tail = middle.Substring(dashIndex + 1);
                 // NumberStyles.None accepts only plain digits, so a tail with a sign or spaces

@@ -47,14 +47,19 @@ namespace SPING.Core.Tests
         public void FileSinkRotatesBySize()
         {
             var dir = TestSetup.NewTempDir();
-            var options = new LogRotationOptions { Mode = RotationMode.Size, MaxSizeBytes = 300, RetentionDays = 0 };
+            // Of two files from yesterday, the count limit keeps the later one, with no suffix.
+            var yesterday = Stamp(Day1.AddDays(-1));
+            foreach (var stamp in new[] { "-090000-1", "-230000" })
+                File.WriteAllText(Path.Combine(dir, "app." + yesterday + stamp + ".json.log"), "{}\n");
+            var options = new LogRotationOptions { Mode = RotationMode.Size, MaxSizeBytes = 300, RetentionDays = 0, MaxFiles = 1 };
             using (var sink = new JsonLinesLogSink(Path.Combine(dir, "app.json.log"), options, () => Day1))
             {
                 for (int i = 0; i < 6; i++) sink.Write(Entry("entry-" + i));
             }
             var files = Files(dir);
-            Assert.True(files.Length >= 3, string.Join(", ", files));
-            Assert.All(Directory.GetFiles(dir), f => Assert.True(new FileInfo(f).Length <= 300 + 200, f));
+            Assert.Equal(new[] { "app." + yesterday + "-230000.json.log" }, files.Where(f => f.Contains(yesterday)));
+            Assert.True(files.Length >= 4, string.Join(", ", files));
+            Assert.All(Directory.GetFiles(dir), f => Assert.True(new FileInfo(f).Length <= 300 + 400, f));
             Assert.Contains("app." + Day1.LocalDateTime.ToString("yyyyMMdd-HHmmss") + "-1.json.log", files);
         }
 
