@@ -59,8 +59,8 @@ namespace SPING.Core.Pinging
         private DateTimeOffset _startedAt;
         private int _initialTargetCount;
         /// <summary>
-        /// _started blocks a second Start and makes Stop do nothing until Start has run. _disposed
-        /// is only ever set, never cleared.
+        /// _started blocks a second Start and makes Stop, ApplyConfig and ActivateProfile do
+        /// nothing until Start has run. _disposed is only ever set, never cleared.
         /// </summary>
         private bool _started;
         private bool _disposed;
@@ -127,6 +127,9 @@ namespace SPING.Core.Pinging
                         // state entry.
                         if (target == null || !target.Enabled) continue;
                         if (string.IsNullOrEmpty(target.Id)) continue;
+                        // A second target with the same id in one profile is skipped, as in
+                        // ActivateProfile, so no running worker's handle is overwritten.
+                        if (_workers.ContainsKey(ScopedKey(profileId, target.Id))) continue;
                         SpawnWorker(profileId, target, global);
                         _stateManager.AddTarget(target.Id, profileId);
                         targetsCount++;
@@ -154,6 +157,9 @@ namespace SPING.Core.Pinging
             lock (_applyLock)
             {
                 if (_disposed) throw new ObjectDisposedException(nameof(PingScheduler));
+                // Before Start or after Stop there are no workers to keep in line, and any spawned
+                // here would outlive Stop and Dispose.
+                if (!_started) return;
                 using (CorrelationContext.BeginScope(null)) // global — no correlation needed
                 {
                 // Build the new desired set of (profileId, target) pairs from the apply (only Active profiles).
@@ -295,6 +301,8 @@ namespace SPING.Core.Pinging
             if (global == null) global = new GlobalConfig();
             lock (_applyLock)
             {
+                // As in ApplyConfig, nothing is spawned while the scheduler is stopped.
+                if (!_started) return;
                 int added = 0;
                 foreach (var target in profile.Targets ?? new List<TargetConfig>())
                 {

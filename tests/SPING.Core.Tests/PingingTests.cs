@@ -20,9 +20,11 @@ namespace SPING.Core.Tests
         private sealed class RecordingPinger : IPinger
         {
             public readonly ConcurrentQueue<string> Hosts = new ConcurrentQueue<string>();
+            public readonly ConcurrentQueue<CancellationToken> Tokens = new ConcurrentQueue<CancellationToken>();
 
             public Task<PingResult> ExecuteAsync(TargetConfig target, CancellationToken ct)
             {
+                Tokens.Enqueue(ct);
                 Hosts.Enqueue(target.Id + "@" + target.Host);
                 return Task.FromResult(PingResult.Ok(target.Id, 1));
             }
@@ -63,6 +65,27 @@ namespace SPING.Core.Tests
                 Assert.DoesNotContain("b@h1", pinger.Hosts);
 
                 scheduler.Stop();
+                Assert.Equal(0, scheduler.WorkerCount);
+            }
+        }
+
+        [Fact]
+        public void NoWorkerOutlivesStop()
+        {
+            var (logger, _) = TestSetup.NewLogger();
+            var pinger = new RecordingPinger();
+            using (var scheduler = new PingScheduler(pinger, logger, new StateManager(logger, null), 100))
+            {
+                // Two targets with one id in a profile: the first is polled, and its loop is cancelled by Stop.
+                scheduler.Start(ConfigTests.Config(Target("a", "h1"), Target("a", "h2")));
+                TestSetup.WaitUntil(() => pinger.Hosts.Contains("a@h1"), "the first target's probe");
+                scheduler.Stop();
+                Assert.All(pinger.Tokens, t => Assert.True(t.IsCancellationRequested));
+
+                // Once stopped, neither an apply nor an activation spawns a worker.
+                var config = ConfigTests.Config(Target("b", "h1"));
+                scheduler.ApplyConfig(config);
+                scheduler.ActivateProfile(config.Profiles[0], config.Global);
                 Assert.Equal(0, scheduler.WorkerCount);
             }
         }
