@@ -124,6 +124,11 @@ namespace SPING.Core.Speech
             {
                 // 停止要求で終了。
             }
+            catch (ObjectDisposedException)
+            {
+                // Dispose gave up its join while this request was spoken and has already disposed
+                // the queue; the loop ends here instead of failing on this thread.
+            }
         }
 
         private void ProcessOne(SpeechRequest req)
@@ -200,7 +205,8 @@ namespace SPING.Core.Speech
             _cts.Cancel();
             _queue.CompleteAdding();
             // A request being spoken is allowed to finish because Speak is not interrupted; the
-            // join waits at most 10 seconds before the token source and collection are disposed.
+            // join waits at most 10 seconds before the token source and collection are disposed,
+            // and a worker still speaking then ends quietly at its next take.
             _worker.Join(TimeSpan.FromSeconds(10));
 
             _cts.Dispose();

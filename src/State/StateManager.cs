@@ -222,6 +222,13 @@ namespace SPING.Core.State
             // GetOrAdd creates the entry on the first result, starting from Unknown with both
             // counters at zero.
             var state = _states.GetOrAdd(stateKey, _ => new TargetState(target.Id) { ProfileId = scope });
+            // A RemoveTarget that marked the key between the check above and GetOrAdd may have
+            // missed the entry just created, so it is taken out again here.
+            if (_removed.ContainsKey(stateKey))
+            {
+                _states.TryRemove(stateKey, out state);
+                return;
+            }
 
             int successThreshold = target.SuccessThreshold ?? _global.DefaultSuccessThreshold;
             int failureThreshold = target.FailureThreshold ?? _global.DefaultFailureThreshold;
