@@ -13,17 +13,17 @@ using System.Linq;
 namespace SPING.Core.Config
 {
     /// <summary>
-    /// Phase 3 #7-C: Pure computation of the difference between two
+    /// Pure computation of the difference between two
     /// SPING configuration snapshots.
     ///
     /// This is a stateless helper (static, no fields) that
     /// produces a <see cref="ConfigDiff"/>. Designed to be invoked
     /// before every hot-reload to let UIHost surface the change set
-    /// to the user ("前回比 3 件" — design.md v3 §5.6) and let
+    /// to the user ("前回比 3 件") and let
     /// <c>SPING.exe</c> decide which targets need a graceful restart
     /// vs. a state-preserving metadata swap.
     ///
-    /// Comparison semantics (design.md v3 §5.2 / §5.6):
+    /// Comparison semantics:
     ///
     /// - Identity is <see cref="TargetConfig.Id"/> only. Two targets
     ///   with the same Id but completely different host/url are still
@@ -123,7 +123,7 @@ namespace SPING.Core.Config
 
         /// <summary>
         /// Compares the 12 user-tunable fields. SPING-managed fields
-        /// are intentionally NOT enumerated here (design.md v3 §5.6).
+        /// are intentionally NOT enumerated here.
         /// </summary>
         private static IReadOnlyList<string> DiffTargetFields(TargetConfig oldT, TargetConfig newT)
         {

@@ -12,8 +12,7 @@ namespace SPING.Core.Config
     ///
     /// In both cases the active <see cref="ConfigWatcher.Current"/> config
     /// is unchanged — implementations propagate the error to the user via
-    /// GUI balloon / TTS without dropping the running daemon
-    /// (design.md v3 §5.6).
+    /// GUI balloon / TTS without dropping the running daemon.
     /// </summary>
     public sealed class ConfigErrorArgs : EventArgs
     {

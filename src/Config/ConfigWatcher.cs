@@ -20,7 +20,7 @@ using Timer = System.Timers.Timer;
 namespace SPING.Core.Config
 {
     /// <summary>
-    /// Phase 3: AC 2 hot-reload — watches the SPING config file for
+    /// Hot reload — watches the SPING config file for
     /// modifications and emits <see cref="ConfigReloaded"/> on each
     /// successful reload (parse + validate both pass).
     ///
@@ -197,7 +197,7 @@ namespace SPING.Core.Config
 
         /// <summary>
         /// Re-arms the debounce timer. Stopping + restarting matches the
-        /// "stable for X ms" semantic from design.md v3 FR-G.3 — the
+        /// "stable for X ms" semantic — the
         /// reload happens X ms after the LAST file event, not X ms after
         /// the first.
         ///
@@ -222,7 +222,7 @@ namespace SPING.Core.Config
             // takes a short lock at the start to check disposal and later
             // to swap _current, but the expensive file IO runs lock-free
             // so foreground may continue mutating state. (Same pattern as
-            // ConfigRepository.Save; design.md v3 §5.4 FR-DIST.1.)
+            // ConfigRepository.Save.)
             DoReload();
         }
 
@@ -317,7 +317,7 @@ namespace SPING.Core.Config
             // delivery); ThreadPool keeps the wait off the failing thread.
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                // 5-second recovery delay (design.md v3 §FR-G.5).
+                // 5-second recovery delay.
                 try { Thread.Sleep(5000); }
                 catch { return; }
 

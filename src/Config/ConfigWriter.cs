@@ -15,7 +15,7 @@ namespace SPING.Core.Config
     /// <summary>
     /// File-system materialization of <see cref="SpingConfig"/>.
     /// Uses Newtonsoft.Json so on-disk shape is identical to <c>SPING.Core.Cli</c>'s
-    /// reader (design.md v3 D-A3 / SA-16): snake_case property names
+    /// reader: snake_case property names
     /// (matching <see cref="Newtonsoft.Json.Serialization.SnakeCaseNamingStrategy"/>),
     /// ECMA arrays for targets[], null fields omitted (NullValueHandling.Ignore).
     ///

@@ -17,7 +17,7 @@ namespace SPING.Core.Diagnostics
     /// and <c>Cli/Commands/DoctorCommand</c> which emits <c>sapi5_available</c>,
     /// <c>config_readable</c>, <c>log_writable</c>).
     ///
-    /// <para>Phase 3.x extension: this same shape is what <c>spingctl diagnose
+    /// <para>This same shape is what <c>spingctl diagnose
     /// --json</c> emits. Backward-compat is preserved by keeping the original
     /// fields (<see cref="Sapi5Available"/>, <see cref="ConfigReadable"/>,
     /// <see cref="LogWritable"/>, <see cref="Errors"/>) and adding new keys
@@ -48,7 +48,7 @@ namespace SPING.Core.Diagnostics
         public string Sapi5Voice { get; set; }
 
         /// <summary>True iff <c>%APPDATA%\SPING\config.json</c> exists and parses as JSON.
-        /// NOTE: Phase 3.x #1 explicitly does NOT validate against SpingConfig.schema
+        /// NOTE: this check explicitly does NOT validate against SpingConfig.schema
         /// (that would create a Diagnostics → Config-aware dependency we don't want yet;
         /// SPING Core's own hot-reload validation surface handles that area).</summary>
         [JsonProperty("config_readable")]

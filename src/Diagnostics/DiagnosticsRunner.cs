@@ -19,7 +19,7 @@ using SPING.Core.Paths;
 namespace SPING.Core.Diagnostics
 {
     /// <summary>
-    /// Phase 3.x (#1): host-environment diagnostic runner consumed by
+    /// Host-environment diagnostic runner consumed by
     /// <c>SPING.exe --diagnose</c>. Each check is independent — failure of
     /// one does not abort the others. Results aggregate into a
     /// <see cref="DiagnosticsReport"/> that the caller serializes as JSON

@@ -126,7 +126,7 @@ namespace SPING.Core.Monitoring
             }
 
             var states = _stateManager.Snapshot();
-            // 工程26-2: (ProfileId, TargetId) 複合キーで参照する。
+            // (ProfileId, TargetId) 複合キーで参照する。
             var byKey = new Dictionary<string, TargetState>(StringComparer.Ordinal);
             // States are keyed by profile and target id together. If two states share a key, the
             // later one wins.
@@ -325,7 +325,7 @@ namespace SPING.Core.Monitoring
                 ConfigMigrator.MigrateIfNeeded(config);
             }
 
-            // 工程26-2: migration 結果が v1 (flat targets) であれば旧ファイルを .v1.bak に退避し、
+            // migration 結果が v1 (flat targets) であれば旧ファイルを .v1.bak に退避し、
             // 新形式の profiles に書き戻す。Validator に渡す前に実施して古いフォーマットの
             // validate エラーを回避する。
             if (config.WasMigratedFromV1)

@@ -10,7 +10,7 @@ namespace SPING.Core.Monitoring
 {
     /// <summary>
     /// UI 用の監視対象 1 件のスナップショット（設定 + 現在状態）。
-    /// プロファイル情報 (<see cref="ProfileId"/>, <see cref="ProfileName"/>) を保持する (工程26-1)。
+    /// プロファイル情報 (<see cref="ProfileId"/>, <see cref="ProfileName"/>) を保持する。
     /// </summary>
     public sealed class TargetSnapshot
     {

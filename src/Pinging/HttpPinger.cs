@@ -21,13 +21,13 @@ using SPING.Core.Logging;
 namespace SPING.Core.Pinging
 {
     /// <summary>
-    /// HTTP 内容型探测实现（US-006）。
+    /// HTTP 内容型探测实现。
     ///
-    /// 【行为契约（US-006）】
+    /// 【行为契约】
     /// 1. 配置校验：Url 为空/空白 → 记 ping.http.config.invalid WARN 并返回
     ///    PingResult.Fail(target.Id, "ConnectFailure", "http")。
     /// 2. 超时基准：target.TimeoutMs ?? 兜底 2000ms；用与外部 ct 链接的 CTS 的 CancelAfter 计时。
-    ///    被取消时分流：外部 ct 已 cancel → 让 OperationCanceledException 冒泡（AC-007）；
+    ///    被取消时分流：外部 ct 已 cancel → 让 OperationCanceledException 冒泡；
     ///    否则为内部超时 → PingResult.Fail="Timeout"。
     /// 3. 状态码判定：
     ///    - response.StatusCode 落在 expected 集合（未配置时默认 200-399）
@@ -46,7 +46,7 @@ namespace SPING.Core.Pinging
     ///    - pinger.http.status.unexpected WARN（状态码不达预期）；
     ///    - ping.http.config.invalid WARN（Url 无效）；
     ///    - 其他非预期异常 → pinger.http.error WARN（unexpected=true + ex）。
-    /// 8. 外部取消传播（AC-007）：外部 ct 先 cancel 时抛 OperationCanceledException 不吞，
+    /// 8. 外部取消传播：外部 ct 先 cancel 时抛 OperationCanceledException 不吞，
     ///    不得把取消伪装成 Fail。
     /// 9. HttpClient 在实例内复用（不每次新建）。
     /// </summary>
@@ -103,7 +103,7 @@ namespace SPING.Core.Pinging
         /// 超时应用：target.TimeoutMs ?? 2000ms 兜底做 HttpClient 级 CancellationToken。
         /// </summary>
         /// <param name="target">探测目标配置（target.Url 缺失记 WARN 并返回 Fail）。</param>
-        /// <param name="ct">调用方取消令牌；外部取消优先冒泡（AC-007）。</param>
+        /// <param name="ct">调用方取消令牌；外部取消优先冒泡。</param>
         public async Task<PingResult> ExecuteAsync(TargetConfig target, CancellationToken ct)
         {
             if (target == null) throw new ArgumentNullException("target");
@@ -134,7 +134,7 @@ namespace SPING.Core.Pinging
                     { "phase", "start" }
                 });
 
-            // 外部取消时让 outer 观察 OperationCanceledException（AC-007）
+            // 外部取消时让 outer 观察 OperationCanceledException
             ct.ThrowIfCancellationRequested();
 
             // Started after the start trace and the cancellation check, so neither counts toward
@@ -203,7 +203,7 @@ namespace SPING.Core.Pinging
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
-                    // 外部 ct 标记 cancel：不吞 + 不伪装成 Fail（AC-007）
+                    // 外部 ct 标记 cancel：不吞 + 不伪装成 Fail
                     throw;
                 }
                 catch (OperationCanceledException)

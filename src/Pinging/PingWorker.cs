@@ -23,7 +23,7 @@ namespace SPING.Core.Pinging
     /// 取 IPinger → 定时 loop → 应用结果给 StateManager → 出错写 ERROR。
     /// 间隔 = target.IntervalMs ?? global.DefaultIntervalMs；超时同理回退。
     /// 取消令牌可穿透（取消时跳出循环并正常返回）。
-    /// RetryDelayMs 默认 5000ms（AC-009），用于 Ping/ApplyResult 抛出非 Cancel 异常后的等待，
+    /// RetryDelayMs 默认 5000ms，用于 Ping/ApplyResult 抛出非 Cancel 异常后的等待，
     /// 之后再进入下一轮。
     ///
     /// <para>worker 产生的 trace 带 <c>target_id</c> 与 <c>profile_id</c> 维度。</para>
@@ -167,7 +167,7 @@ namespace SPING.Core.Pinging
                 // starts 5000 ms later, not 15000.
                 if (retry)
                 {
-                    // 异常后按 RetryDelayMs 等待（AC-009），
+                    // 异常后按 RetryDelayMs 等待，
                     // 以免反复出现的异常刷日志制造噪音。
                     if (await DelayAsync(_retryDelayMs, ct).ConfigureAwait(false)) continue;
                     break; // ct 已 cancel

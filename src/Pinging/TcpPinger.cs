@@ -18,7 +18,7 @@ using SPING.Core.Logging;
 namespace SPING.Core.Pinging
 {
     /// <summary>
-    /// TCP 连接型探测实现（US-007）。
+    /// TCP 连接型探测实现。
     ///
     /// 【行为】
     /// 1. 配置校验：Port 必须存在且 1-65535；否则记 WARN 并返回
@@ -105,7 +105,7 @@ namespace SPING.Core.Pinging
                     { "phase", "start" }
                 });
 
-            // 外部取消时让 outer 观察 OperationCanceledException（AC-007）
+            // 外部取消时让 outer 观察 OperationCanceledException
             ct.ThrowIfCancellationRequested();
 
             // Started before ConnectAsync is called with a host name, so the measured time
@@ -170,7 +170,7 @@ namespace SPING.Core.Pinging
             }
             catch (OperationCanceledException)
             {
-                // 外部取消：不吞，让 outer 观察 OperationCanceled（AC-007）
+                // 外部取消：不吞，让 outer 观察 OperationCanceled
                 throw;
             }
             catch (SocketException ex)
