@@ -68,10 +68,10 @@ namespace SPING.Core.Config
             // steps below need no null checks.
             IList<TargetConfig> oldTargets = (oldCfg != null && oldCfg.Targets != null)
                 ? oldCfg.Targets
-                : (IList<TargetConfig>)new List<TargetConfig>();
+                : new List<TargetConfig>();
             IList<TargetConfig> newTargets = (newCfg.Targets != null)
                 ? newCfg.Targets
-                : (IList<TargetConfig>)new List<TargetConfig>();
+                : new List<TargetConfig>();
 
             // Null entries, entries with an empty Id and disabled targets are dropped before
             // keying, so flipping the enabled flag shows up as an add or a remove. Ids compare

@@ -32,7 +32,6 @@ namespace SPING.Core.I18n
 
         public static void Apply(string languageSetting, ILogger logger)
         {
-            string requested = languageSetting;
             // Null is read as "auto". Trimming and lowercasing make " JA " select ja-JP, and
             // whitespace-only input reaches the empty case and becomes "auto".
             string normalized = (languageSetting ?? "auto").Trim().ToLowerInvariant();
@@ -40,7 +39,6 @@ namespace SPING.Core.I18n
             CultureInfo culture;
             string resolvedCulture;
             bool fallback = false;
-            string fallbackFrom = null;
 
             switch (normalized)
             {
@@ -61,10 +59,9 @@ namespace SPING.Core.I18n
                     normalized = "auto";
                     break;
                 // Any other value, such as "fr", resolves like "auto" to the UI culture the process
-                // started with, but is remembered so a warning can be logged.
+                // started with, but is flagged so a warning can be logged.
                 default:
                     fallback = true;
-                    fallbackFrom = languageSetting;
                     culture = SystemUICulture;
                     resolvedCulture = culture.Name;
                     normalized = "auto";
@@ -86,7 +83,7 @@ namespace SPING.Core.I18n
                 logger.Warn("i18n.language.fallback", "i18n", null,
                     new System.Collections.Generic.Dictionary<string, object>
                     {
-                        { "requested", fallbackFrom },
+                        { "requested", languageSetting },
                         { "fallback", "auto" }
                     }, null);
             }
@@ -96,7 +93,7 @@ namespace SPING.Core.I18n
                 logger.Info("i18n.language.applied", "i18n", null,
                     new System.Collections.Generic.Dictionary<string, object>
                     {
-                        { "requested", requested },
+                        { "requested", languageSetting },
                         { "resolved_culture", resolvedCulture }
                     });
             }

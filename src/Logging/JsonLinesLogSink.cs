@@ -340,7 +340,6 @@ namespace SPING.Core.Logging
 
             // Captured before the counters reset, so the rotated event reports what was closed.
             var bytes = _currentBytes;
-            var basePath = _path;
 
             try
             {
@@ -360,11 +359,11 @@ namespace SPING.Core.Logging
                 }
 
                 // 2) 退避（直前に閉じており、別プロセスが掴んでいない限り成功する）
-                if (File.Exists(basePath))
+                if (File.Exists(_path))
                 {
                     // Throws when the target exists or another process holds the file; the catch
                     // below then reopens the original path and appends to it.
-                    File.Move(basePath, rotatedPath);
+                    File.Move(_path, rotatedPath);
                 }
 
                 // 3) 新ファイルを開けて書込を再開
@@ -383,10 +382,10 @@ namespace SPING.Core.Logging
                     ex: null,
                     context: new Dictionary<string, object?>
                     {
-                        ["from"] = basePath,
+                        ["from"] = _path,
                         ["to"] = rotatedPath,
                         ["reason"] = reason,
-                        ["size_bytes"] = (object)bytes
+                        ["size_bytes"] = bytes
                     });
 
                 // ローテーション後に古いファイルを purge する (切替が発生した時のみ実施して I/O 負荷を抑える)
@@ -423,7 +422,7 @@ namespace SPING.Core.Logging
                         context: new Dictionary<string, object?>
                         {
                             ["reason"] = "rotate",
-                            ["from"] = basePath,
+                            ["from"] = _path,
                             ["to"] = rotatedPath
                         });
                 }

@@ -54,7 +54,6 @@ namespace SPING.Core.Logging
                 throw new ArgumentException("ttl must be positive when specified.", nameof(ttl));
             }
 
-            var raise = level;
             var changed = false;
 
             lock (_lock)
@@ -91,7 +90,7 @@ namespace SPING.Core.Logging
 
             if (changed)
             {
-                RaiseLevelChanged(raise);
+                RaiseLevelChanged(level);
             }
         }
 

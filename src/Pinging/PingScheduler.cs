@@ -379,13 +379,11 @@ namespace SPING.Core.Pinging
             List<WorkerHandle> handles;
             int initialCount;
             DateTimeOffset startedAt;
-            bool wasStarted;
 
             lock (_applyLock)
             {
                 // Returns at once when Start never ran or Stop already ran.
                 if (!_started) return;  // second-call idempotent
-                wasStarted = true;
                 handles = _workers.Values.ToList();
                 initialCount = _initialTargetCount;
                 startedAt = _startedAt;
@@ -395,8 +393,6 @@ namespace SPING.Core.Pinging
                 _workers.Clear();
                 _started = false;
             }
-
-            if (!wasStarted) return;
 
             foreach (var h in handles)
             {

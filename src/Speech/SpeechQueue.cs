@@ -91,7 +91,7 @@ namespace SPING.Core.Speech
                         new System.Collections.Generic.Dictionary<string, object>
                         {
                             { "target_id", req.TargetId },
-                            { "dropped_text", dropped == null ? (string)null : dropped.Text },
+                            { "dropped_text", dropped == null ? null : dropped.Text },
                         });
                 }
             }
