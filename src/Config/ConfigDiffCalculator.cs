@@ -37,7 +37,7 @@ namespace SPING.Core.Config
     /// - Per-field change detection enumerates the 12 user-tunable
     ///   target fields. Settings (speech rate / volume / voice / mute)
     ///   live on GlobalConfig and produce keys like "speech_rate" in
-    ///   <see cref="ConfigDiff.Global"/>.
+    ///   <see cref="ConfigDiff.ChangedGlobalFields"/>.
     /// - The 5 SPING-managed fields (<c>LastState</c> /
     ///   <c>ConsecutiveSuccesses</c> / <c>ConsecutiveFailures</c> /
     ///   <c>LastTransitionAt</c> / <c>LastDisplayedIcon</c>) are

@@ -12,7 +12,7 @@ using SPING.Core.Logging;
 
 namespace SPING.Core.History
 {
-    /// <summary>One row of dane do raportu: per-target.</summary>
+    /// <summary>One row of report data, per target.</summary>
     public sealed class TargetStatistics
     {
         [Newtonsoft.Json.JsonProperty("target_id")]
@@ -35,8 +35,8 @@ namespace SPING.Core.History
     }
 
     /// <summary>
-    /// Naive liczenie raportu PERIOD. Bierze surowe wpisy z <see cref="HistoryService"/>
-    /// i grupuje per target.
+    /// Naive computation of a report PERIOD. Takes the raw records from <see cref="HistoryReader"/>
+    /// and groups them per target.
     /// </summary>
     public sealed class StatisticsCalculator
     {
@@ -52,9 +52,9 @@ namespace SPING.Core.History
         }
 
         /// <summary>
-        /// Dla pojedynczego targetu liczy uptime % (jako ilość czasu w stanie "Up"
-        /// po stronie policzonych przedziałów). Przedziały policzone z sekwencyjnych
-        /// zmian stanu, z ostatnim wpisem rozciągniętym do <paramref name="end"/>.
+        /// For each target, computes uptime % (as the time spent in the "Up" state
+        /// over the counted intervals). The intervals come from consecutive
+        /// state changes, with the last record extended to <paramref name="end"/>.
         /// </summary>
         public IReadOnlyList<TargetStatistics> Compute(IEnumerable<HistoryRecord> records, DateTimeOffset start, DateTimeOffset end)
         {

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using SPING.Core.Logging;
 
 namespace SPING.Core.Logging
 {

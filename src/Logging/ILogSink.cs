@@ -1,7 +1,5 @@
 namespace SPING.Core.Logging
 {
-    using SPING.Core.Logging;
-
     /// <summary>
     /// ログ出力の下位抽象。Logger エンジンから参照され、
     /// <para>

@@ -5,8 +5,6 @@
  */
 namespace SPING.Core.Logging
 {
-    using SPING.Core.Logging;
-
     /// <summary>
     /// 統一ロガーの上位抽象。アプリケーションロジックはこの定義のみに依存する。
     /// <para>
@@ -21,7 +19,7 @@ namespace SPING.Core.Logging
         /// <summary>汎用エントリ。任意のレベルで記録する。</summary>
         /// <param name="level">重大度レベル。</param>
         /// <param name="event">識別子 (必須)。</param>
-        /// <param name="service">サービス名 (必須)。<see cref="LogServices"/> の定数を推奨。</param>
+        /// <param name="service">サービス名 (必須)。</param>
         /// <param name="message">人間可読なメッセージ (任意)。</param>
         /// <param name="context">カテゴリ固有の文脈辞書 (任意)。null/空なら省略扱い。</param>
         /// <param name="durationMs">性能計測値 (任意)。null は算出対象外。</param>

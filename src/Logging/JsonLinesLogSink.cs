@@ -16,8 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 
-using SPING.Core.Logging;
-
 namespace SPING.Core.Logging
 {
     /// <summary>

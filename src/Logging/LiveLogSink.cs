@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using SPING.Core.Logging;
 
 namespace SPING.Core.Logging
 {

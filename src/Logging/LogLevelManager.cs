@@ -6,7 +6,6 @@
  */
 using System;
 using System.Threading;
-using SPING.Core.Logging;
 
 namespace SPING.Core.Logging
 {

@@ -4,7 +4,6 @@
  */
 namespace SPING.Core.Logging
 {
-    using SPING.Core.Logging;
     using SPING.Core.Config;
 
     public sealed class LogRotationOptions

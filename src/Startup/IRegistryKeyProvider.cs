@@ -1,5 +1,3 @@
-using SPING.Core.Startup;
-
 namespace SPING.Core.Startup
 {
     /// <summary>
